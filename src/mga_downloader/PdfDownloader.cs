@@ -377,10 +377,9 @@ namespace mga_downloader
 
                     if (numberOfMonths > 0)
                     {
-                        // This first snapshot holds only PDF files, while later snapshots hold all
-                        // files. A non-PDF file already in the folder therefore counts as new
-                        // after the first click and gets renamed too.
-                        var currentFiles = Directory.GetFiles(downloadPath, "*.pdf");
+                        // This first snapshot holds all files, as the later snapshots do, so a
+                        // file already in the folder never counts as new.
+                        var currentFiles = Directory.GetFiles(downloadPath);
 
                         for (int i = 0; i < numberOfMonths; i++)
                         {

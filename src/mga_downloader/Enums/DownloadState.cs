@@ -1,0 +1,8 @@
+namespace mga_downloader.Enums;
+
+public enum DownloadState
+{
+    StartUp,
+    LoggingIn,
+    LoggedIn
+}
