@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using mga_downloader;
 using Xunit;
 
 namespace mga_downloader.Tests;
