@@ -399,8 +399,10 @@ namespace mga_downloader
                                 // numeric suffix. The suffix starts at 1 and rises until no file
                                 // of that name exists, so "report.pdf" becomes "report_1.pdf", or
                                 // "report_2.pdf" if "_1" is taken. The next save from the portal
-                                // under the same name then cannot overwrite it.
-                                if (currentFiles != null && !currentFiles.Contains(file))
+                                // under the same name then cannot overwrite it. A download still in
+                                // progress (.crdownload) is left alone, as the browser still writes
+                                // it and renames it itself when done.
+                                if (currentFiles != null && !currentFiles.Contains(file) && Path.GetExtension(file) != ".crdownload")
                                 {
                                     string dlName = string.Empty;
                                     int dlNumber = 1;
@@ -424,10 +426,13 @@ namespace mga_downloader
                         }
                     }
 
-                    // The result becomes success after any pass, even one where no link was found
-                    // and nothing was downloaded.
-                    _resultMsg = "1;De melkgeldafrekening is gedownload.";
-                    _logger.Write(_resultMsg);
+                    // The result becomes success after a pass that clicked at least one link. A
+                    // pass without links keeps the result of earlier passes.
+                    if (numberOfMonths > 0)
+                    {
+                        _resultMsg = "1;De melkgeldafrekening is gedownload.";
+                        _logger.Write(_resultMsg);
+                    }
 
                     var tankLinks = await page.QuerySelectorAllAsync("xpath///a[@href=\"javascript:browse('04')\"]");
                     if (tankLinks.Length == 0)
