@@ -1,7 +1,5 @@
-using System.Text.Json;
 using mga_downloader;
 using Microsoft.Extensions.Configuration;
-using PuppeteerSharp;
 
 internal class Program
 {
