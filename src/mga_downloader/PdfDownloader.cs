@@ -335,11 +335,11 @@ namespace mga_downloader
                 {
                     if (multipleTanks)
                     {
-                        var pTankSelected = await page.QuerySelectorAllAsync("xpath///a[@href=\"javascript:browse('02')\"]");
-                        if (pTankSelected.Length > 0)
+                        var firstTankLinks = await page.QuerySelectorAllAsync("xpath///a[@href=\"javascript:browse('02')\"]");
+                        if (firstTankLinks.Length > 0)
                         {
                             _logger.Write("Select first tank again");
-                            await pTankSelected[0].ClickAsync();
+                            await firstTankLinks[0].ClickAsync();
                             await Task.Delay(4000);
                         }
                     }
@@ -434,8 +434,8 @@ namespace mga_downloader
                         _logger.Write(_resultMsg);
                     }
 
-                    var tankLinks = await page.QuerySelectorAllAsync("xpath///a[@href=\"javascript:browse('04')\"]");
-                    if (tankLinks.Length == 0)
+                    var nextLink = await page.QuerySelectorAllAsync("xpath///a[@href=\"javascript:browse('04')\"]");
+                    if (nextLink.Length == 0)
                     {
                         break;
                     }
@@ -445,7 +445,7 @@ namespace mga_downloader
                     // deliveries pass.
                     multipleTanks = true;
 
-                    await tankLinks[0].ClickAsync();
+                    await nextLink[0].ClickAsync();
                     await Task.Delay(4000);
                 }
             }
@@ -518,10 +518,10 @@ namespace mga_downloader
                     // passes may have left the view on a later one.
                     if (counter == 1 & multipleTanks)
                     {
-                        var tankLinks = await page.QuerySelectorAllAsync("xpath///a[@href=\"javascript:browse('02')\"]");
-                        if (tankLinks.Length > 0)
+                        var firstTankLinks = await page.QuerySelectorAllAsync("xpath///a[@href=\"javascript:browse('02')\"]");
+                        if (firstTankLinks.Length > 0)
                         {
-                            await tankLinks[0].ClickAsync();
+                            await firstTankLinks[0].ClickAsync();
                             await Task.Delay(4000);
                         }
                     }
