@@ -165,7 +165,7 @@ namespace mga_downloader
                     }
 
                     _logger.Write("Website menu");
-                    var menucontainer = await page.WaitForSelectorAsync("#menucontainer");
+                    await page.WaitForSelectorAsync("#menucontainer");
                     currentState = DownloadState.LoggedIn;
 
                     _logger.Write("Doorlopen menu");
@@ -240,7 +240,7 @@ namespace mga_downloader
                     // After the main page is closed, the remaining tabs are closed as well,
                     // including tabs the partner-site login may have opened.
                     var pages = await browser.PagesAsync();
-                    for (int i = 0; i < pages.Count(); i++)
+                    for (int i = 0; i < pages.Length; i++)
                     {
                         _logger.Write("Close page: " + pages[i].Url);
                         await pages[i].CloseAsync();
@@ -331,7 +331,7 @@ namespace mga_downloader
                 // For the previous year the view must first go back to the first tank and then
                 // follow the link to the earlier year. Without that link there is nothing to
                 // fetch, so zero downloads are reported.
-                if (previousYear == true)
+                if (previousYear)
                 {
                     if (multipleTanks)
                     {
@@ -513,10 +513,9 @@ namespace mga_downloader
                     WriteStatusMessage($"Ophalen leveringen ({counter})");
                     await Task.Delay(4000);
 
-                    // The single '&' still gives the correct result for two bools; both sides are
-                    // evaluated. Only the first pass jumps back to the first tank, because the MGA
-                    // passes may have left the view on a later one.
-                    if (counter == 1 & multipleTanks)
+                    // Only the first pass jumps back to the first tank, because the MGA passes may
+                    // have left the view on a later one.
+                    if (counter == 1 && multipleTanks)
                     {
                         var firstTankLinks = await page.QuerySelectorAllAsync("xpath///a[@href=\"javascript:browse('02')\"]");
                         if (firstTankLinks.Length > 0)
