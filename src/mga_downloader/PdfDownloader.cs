@@ -424,12 +424,9 @@ namespace mga_downloader
                             currentFiles = Directory.GetFiles(downloadPath);
                             await Task.Delay(1000);
                         }
-                    }
 
-                    // The result becomes success after a pass that clicked at least one link. A
-                    // pass without links keeps the result of earlier passes.
-                    if (numberOfMonths > 0)
-                    {
+                        // The result becomes success after a pass that clicked at least one link.
+                        // A pass without links keeps the result of earlier passes.
                         _resultMsg = "1;De melkgeldafrekening is gedownload.";
                         _logger.Write(_resultMsg);
                     }
